@@ -5,8 +5,8 @@ using System.Web;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using static NetAPIClientForServiceStack.HttpsNetAPIConstants;
-using static NetAPIClientForServiceStack.HttpsNetAPIConstants.HTTPReturnCodes;
+using HttpsNetAPIConstants;
+using static HttpsNetAPIConstants.HTTPReturnCodes;
 
 namespace NetAPIClientForServiceStack
 {
