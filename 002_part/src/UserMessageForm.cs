@@ -13,6 +13,7 @@ public class UserMessageForm : Form
     public Button buttonRight;
     public Button buttonMiddle;
     public Button buttonLeft;
+    public Button buttonBuyNow;
 
     /// <summary>
     /// Decides which DialogResult each button returns; set it before showing the dialog.
@@ -123,6 +124,7 @@ public class UserMessageForm : Form
         this.buttonMiddle = new System.Windows.Forms.Button();
         this.labelInfoText = new System.Windows.Forms.Label();
         this.buttonLeft = new System.Windows.Forms.Button();
+        this.buttonBuyNow = new System.Windows.Forms.Button();
         this.ProgressBar1 = new System.Windows.Forms.ProgressBar();
         this.LabelProgressBarLowerBound = new System.Windows.Forms.Label();
         this.LabelProgressBarUpperBound = new System.Windows.Forms.Label();
@@ -168,6 +170,16 @@ public class UserMessageForm : Form
         this.buttonLeft.Text = "button1";
         this.buttonLeft.UseVisualStyleBackColor = true;
         this.buttonLeft.Click += new System.EventHandler(this.buttonLeft_Click);
+        // 
+        // buttonBuyNow
+        // 
+        this.buttonBuyNow.Location = new System.Drawing.Point(204, 160);
+        this.buttonBuyNow.Name = "buttonBuyNow";
+        this.buttonBuyNow.Size = new System.Drawing.Size(90, 23);
+        this.buttonBuyNow.TabIndex = 4;
+        this.buttonBuyNow.Text = "Buy Now";
+        this.buttonBuyNow.UseVisualStyleBackColor = true;
+        this.buttonBuyNow.Click += new System.EventHandler(this.buttonBuyNow_Click);
         // 
         // ProgressBar1
         // 
@@ -225,6 +237,7 @@ public class UserMessageForm : Form
         this.Controls.Add(this.LabelProgressBarUpperBound);
         this.Controls.Add(this.LabelProgressBarLowerBound);
         this.Controls.Add(this.ProgressBar1);
+        this.Controls.Add(this.buttonBuyNow);
         this.Controls.Add(this.buttonLeft);
         this.Controls.Add(this.labelInfoText);
         this.Controls.Add(this.buttonMiddle);
