@@ -119,7 +119,7 @@ app.MapGet(@"/NetAPICmd", (HttpContext context, string command) =>
     HasSession(context) ? Result(command.Replace(@"%2F", @"/")) : Challenge(context));
 
 // A binary PPM of the asked size, shaded across its width and height.
-app.MapGet(@"/NetAPI/ImagePreview/", (HttpContext context, string SourceName, int width, int height, int Continuous) =>
+app.MapGet(@"/NetAPI/ImagePreview/", (HttpContext context, int width, int height) =>
 {
     if (!HasSession(context))
     {
@@ -135,7 +135,6 @@ app.MapGet(@"/NetAPI/ImagePreview/", (HttpContext context, string SourceName, in
             int pixel = header.Length + (y * width + x) * 3;
             image[pixel] = (byte)(255 * x / Math.Max(1, width - 1));
             image[pixel + 1] = (byte)(255 * y / Math.Max(1, height - 1));
-            image[pixel + 2] = (byte)SourceName.Length;
         }
     }
     return Results.Bytes(image, @"image/x-portable-pixmap");
