@@ -1,6 +1,7 @@
 // Stand-in for the display-wall controller's NetAPI web service: a device these machines lack.
 // It serves, over HTTPS on 127.0.0.1 only, just what NetAPIWebServiceClient and
-// SecuredNetAPIWebServiceClient call, with one set of credentials kept in memory.
+// SecuredNetAPIWebServiceClient call, with one set of credentials kept in memory, which it takes
+// only from a posted form, never from a url.
 // Usage: NetAPIServer <port> [--locked]   (--locked answers every login with 423 Locked)
 using System;
 using System.Collections.Concurrent;
@@ -12,6 +13,7 @@ using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 
 int port = int.Parse(args[0]);
 bool locked = Array.IndexOf(args, @"--locked") >= 0;
@@ -61,7 +63,7 @@ IResult Challenge(HttpContext context)
     return Results.StatusCode(StatusCodes.Status401Unauthorized);
 }
 
-app.MapGet(@"/register", (string Username, string Password) =>
+app.MapPost(@"/register", ([FromForm] string Username, [FromForm] string Password) =>
 {
     lock (gate)
     {
@@ -73,9 +75,9 @@ app.MapGet(@"/register", (string Username, string Password) =>
         credentials[1] = Password;
         return Result(@"RegistrationSucceeded");
     }
-});
+}).DisableAntiforgery();
 
-app.MapGet(@"/auth/credentials", (HttpContext context, string UserName, string Password) =>
+app.MapPost(@"/auth/credentials", (HttpContext context, [FromForm] string UserName, [FromForm] string Password) =>
 {
     if (locked)
     {
@@ -89,7 +91,7 @@ app.MapGet(@"/auth/credentials", (HttpContext context, string UserName, string P
     sessions[session] = true;
     context.Response.Cookies.Append(@"ss-id", session, new CookieOptions { Path = @"/" });
     return Results.Ok();
-});
+}).DisableAntiforgery();
 
 app.MapGet(@"/auth/logout", (HttpContext context) =>
 {
@@ -100,7 +102,7 @@ app.MapGet(@"/auth/logout", (HttpContext context) =>
     return Results.Ok();
 });
 
-app.MapGet(@"/updateCredentials", (HttpContext context, string NewUsername, string NewPassword) =>
+app.MapPost(@"/updateCredentials", (HttpContext context, [FromForm] string NewUsername, [FromForm] string NewPassword) =>
 {
     if (!HasSession(context))
     {
@@ -112,7 +114,7 @@ app.MapGet(@"/updateCredentials", (HttpContext context, string NewUsername, stri
         credentials[1] = NewPassword;
     }
     return Result(@"CredentialsUpdateSucceeded");
-});
+}).DisableAntiforgery();
 
 // The client sends '/' as %252F: the query is decoded once already, so undo the second layer.
 app.MapGet(@"/NetAPICmd", (HttpContext context, string command) =>

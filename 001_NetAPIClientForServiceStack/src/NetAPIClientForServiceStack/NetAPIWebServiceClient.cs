@@ -129,7 +129,23 @@ namespace NetAPIClientForServiceStack
             return true;
         }
 
-        protected async Task<string> SendAsync(string method, string baseUri, CancellationToken cancellationToken)
+        /// <summary>
+        /// Writes an url-encoded form, if any, as the body of the request, so that no credential travels in its url.
+        /// </summary>
+        protected static async Task WriteFormAsync(HttpWebRequest webRequest, string form)
+        {
+            if (form != null)
+            {
+                byte[] body = Encoding.ASCII.GetBytes(form);
+                webRequest.ContentType = @"application/x-www-form-urlencoded";
+                using (Stream requestStream = await webRequest.GetRequestStreamAsync().ConfigureAwait(false))
+                {
+                    await requestStream.WriteAsync(body, 0, body.Length).ConfigureAwait(false);
+                }
+            }
+        }
+
+        protected async Task<string> SendAsync(string method, string baseUri, CancellationToken cancellationToken, string form = null)
         {
             string content = string.Empty;
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(baseUri);
@@ -149,6 +165,7 @@ namespace NetAPIClientForServiceStack
                 try
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+                    await WriteFormAsync(httpWebRequest, form).ConfigureAwait(false);
 
                     Task<WebResponse> requestTask = httpWebRequest.GetResponseAsync();
 

@@ -90,11 +90,12 @@ namespace NetAPIClientForServiceStack
             CancellationTokenSource tokenSource = new CancellationTokenSource(60000);
             username = HttpUtility.UrlEncode(username);
             password = HttpUtility.UrlEncode(password);
-            string request = uriString + "/register?Username=" + username + "&Password=" + password;
+            string request = uriString + "/register";
+            string form = "Username=" + username + "&Password=" + password;
 
             try
             {
-                string json = await SendAsync("GET", request, tokenSource.Token);
+                string json = await SendAsync("POST", request, tokenSource.Token, form);
 
                 string returnInformation = json;
                 DeserializeJsonResult(ref returnInformation);
@@ -127,11 +128,12 @@ namespace NetAPIClientForServiceStack
             newUsername = HttpUtility.UrlEncode(newUsername);
             newPassword = HttpUtility.UrlEncode(newPassword);
 
-            string request = uriString + "/updateCredentials?NewUsername=" + newUsername + "&NewPassword=" + newPassword;
+            string request = uriString + "/updateCredentials";
+            string form = "NewUsername=" + newUsername + "&NewPassword=" + newPassword;
 
             try
             {
-                string json = await SendAsync("GET", request, tokenSource.Token);
+                string json = await SendAsync("POST", request, tokenSource.Token, form);
 
                 string returnInformation = json;
                 DeserializeJsonResult(ref returnInformation);
@@ -191,7 +193,7 @@ namespace NetAPIClientForServiceStack
 
             try
             {
-                return await SendAsyncAuthentication("GET", username, password, tokenSource.Token, false);
+                return await SendAsyncAuthentication("POST", username, password, tokenSource.Token, false);
             }
             catch
             {
@@ -218,6 +220,7 @@ namespace NetAPIClientForServiceStack
         private async Task<string> SendAsyncAuthentication(string method, string username, string password, CancellationToken cancellationToken, bool basicAuthentication = false)
         {
             HttpWebRequest webRequest = null;
+            string form = null;
             username = HttpUtility.UrlEncode(username);
             password = HttpUtility.UrlEncode(password);
 
@@ -233,7 +236,8 @@ namespace NetAPIClientForServiceStack
             }
             else
             {
-                string subPath = "/auth/credentials?UserName=" + username + "&Password=" + password;
+                string subPath = "/auth/credentials";
+                form = "UserName=" + username + "&Password=" + password;
                 webRequest = (HttpWebRequest)WebRequest.Create(uriString + subPath);
             }
 
@@ -255,6 +259,7 @@ namespace NetAPIClientForServiceStack
                     cancellationToken.Register(cancellationAction))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+                    await WriteFormAsync(webRequest, form).ConfigureAwait(false);
 
                     var responseTask = webRequest.GetResponseAsync();
 
