@@ -95,7 +95,7 @@ namespace NetAPIClientForServiceStack
             {
                 var cancellationTokenSource = new CancellationTokenSource(60000);
                 var continuous              = netAPIPreviewAttributes.Continuous ? 1:0;
-                var encodedCommand          = @"?SourceName=" + netAPIPreviewAttributes.SourceName + 
+                var encodedCommand          = @"?SourceName=" + HttpUtility.UrlEncode(netAPIPreviewAttributes.SourceName, Encoding.UTF8) + 
                                               @"&width=" + netAPIPreviewAttributes.PreviewWidth +
                                               @"&height=" + netAPIPreviewAttributes.PreviewHeight +
                                               @"&Continuous=" + continuous.ToString();
