@@ -199,10 +199,12 @@ namespace NetAPIClientForServiceStack
                 {
                     throw;
                 }
-                // Any web exception is a return code.
-                catch
+                // Any web exception is a return code: a refusal is NotAllowed, any other failure an internal error.
+                catch (Exception exception)
                 {
-                    return NetAPIWebReturnCodes.NotAllowed;
+                    HttpWebResponse response = (exception as WebException)?.Response as HttpWebResponse;
+                    bool refused = response != null && (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden);
+                    return refused ? NetAPIWebReturnCodes.NotAllowed : NetAPIWebReturnCodes.HTTPsInternalError;
                 }
             }
         }
