@@ -174,8 +174,9 @@ namespace NetAPIClientForServiceStack
                     // Task completed, but was it the task or the cancellation?
                     if (task == cancellationTaskCompletionSource.Task)
                     {
-                        // Attach a callback that closes the eventual response
-                        requestTask.ContinueWith(taskCompleted => taskCompleted.Result.Close());
+                        // Abort the request, and attach a callback that closes the eventual response
+                        httpWebRequest.Abort();
+                        requestTask.ContinueWith(taskCompleted => taskCompleted.Result.Close(), TaskContinuationOptions.OnlyOnRanToCompletion);
 
                         // Caller is expecting the task to be cancelled.
                         return NetAPIWebReturnCodes.NotAllowed;
@@ -237,8 +238,9 @@ namespace NetAPIClientForServiceStack
                     // Task completed, but was it the task or the cancellation?
                     if (task == cancellationTaskCompletionSource.Task)
                     {
-                        // Attach a callback that closes the eventual response
-                        requestTask.ContinueWith(taskCompleted => taskCompleted.Result.Close());
+                        // Abort the request, and attach a callback that closes the eventual response
+                        httpWebRequest.Abort();
+                        requestTask.ContinueWith(taskCompleted => taskCompleted.Result.Close(), TaskContinuationOptions.OnlyOnRanToCompletion);
 
                         // Caller is expecting the task to be cancelled.
                         return new Tuple<string, byte[]>(@"", null);

@@ -266,7 +266,8 @@ namespace NetAPIClientForServiceStack
                     if (await Task.WhenAny(responseTask, cancellationTaskCompletionSource.Task).ConfigureAwait(false) == cancellationTaskCompletionSource.Task)
                     {
                         // Operation has been cancelled
-                        responseTask.ContinueWith(taskCompleted => taskCompleted.Result.Close());
+                        webRequest.Abort();
+                        responseTask.ContinueWith(taskCompleted => taskCompleted.Result.Close(), TaskContinuationOptions.OnlyOnRanToCompletion);
                         return NetAPIWebReturnCodes.AuthenticationFailed;
                     }
 
