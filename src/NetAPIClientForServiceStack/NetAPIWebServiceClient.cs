@@ -76,12 +76,11 @@ namespace NetAPIClientForServiceStack
                 encodedCommand              = encodedCommand.Replace(@"%2f", @"%252F");
                 encodedCommand              = encodedCommand.Replace(@"+", @"%20");
                 var uri                     = uriString + @"/NetAPICmd?command=" + encodedCommand;
-                string strres               = await SendAsync(@"GET", uri, cancellationTokenSource.Token).ConfigureAwait(false);
-                result                      = strres;
+                result                      = await SendAsync(@"GET", uri, cancellationTokenSource.Token).ConfigureAwait(false);
 
                 DeserializeJsonResult(ref result);
             }
-            catch(Exception exception)
+            catch
             {
                 result = NetAPIWebReturnCodes.HTTPsInternalError;
             }
@@ -100,8 +99,7 @@ namespace NetAPIClientForServiceStack
                                               @"&height=" + netAPIPreviewAttributes.PreviewHeight +
                                               @"&Continuous=" + continuous.ToString();
                 var uri                     = uriString + @"/NetAPI/ImagePreview/" + encodedCommand;
-                Tuple<string, byte[]> strres  = await SendImageAsync(@"GET", uri, cancellationTokenSource.Token).ConfigureAwait(false);
-                return strres;
+                return await SendImageAsync(@"GET", uri, cancellationTokenSource.Token).ConfigureAwait(false);
             }
             catch
             {
@@ -147,7 +145,6 @@ namespace NetAPIClientForServiceStack
 
         protected async Task<string> SendAsync(string method, string baseUri, CancellationToken cancellationToken, string form = null)
         {
-            string content = string.Empty;
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(baseUri);
             httpWebRequest.ServerCertificateValidationCallback = ValidateRemoteCertificate;
             httpWebRequest.Proxy = new WebProxy();
@@ -189,8 +186,7 @@ namespace NetAPIClientForServiceStack
                             {
                                 using (StreamReader reader = new StreamReader(stream))
                                 {
-                                    content = reader.ReadToEnd();
-                                    return content;
+                                    return reader.ReadToEnd();
                                 }
                             }
                         }
@@ -212,7 +208,6 @@ namespace NetAPIClientForServiceStack
 
         protected async Task<Tuple<string, byte[]>> SendImageAsync(string method, string baseUri, CancellationToken cancellationToken)
         {
-            string content = string.Empty;
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(baseUri);
             httpWebRequest.ServerCertificateValidationCallback = ValidateRemoteCertificate;
             httpWebRequest.Proxy = new WebProxy();
