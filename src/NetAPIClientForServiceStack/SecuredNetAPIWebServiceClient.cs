@@ -95,9 +95,7 @@ namespace NetAPIClientForServiceStack
 
             try
             {
-                string json = await SendAsync("POST", request, tokenSource.Token, form);
-
-                string returnInformation = json;
+                string returnInformation = await SendAsync("POST", request, tokenSource.Token, form);
                 DeserializeJsonResult(ref returnInformation);
 
                 return returnInformation;
@@ -133,9 +131,7 @@ namespace NetAPIClientForServiceStack
 
             try
             {
-                string json = await SendAsync("POST", request, tokenSource.Token, form);
-
-                string returnInformation = json;
+                string returnInformation = await SendAsync("POST", request, tokenSource.Token, form);
                 DeserializeJsonResult(ref returnInformation);
 
                 return returnInformation;
@@ -163,7 +159,7 @@ namespace NetAPIClientForServiceStack
 
             try
             {
-                string json = await SendAsync("GET", request, tokenSource.Token);
+                await SendAsync("GET", request, tokenSource.Token);
 
                 Cookies = null;
 
@@ -226,22 +222,20 @@ namespace NetAPIClientForServiceStack
 
             if (basicAuthentication)
             {
-                string uriStr = "/auth/basic";
                 string userAndPassword = username + ":" + password;
-                byte[] byteArray = System.Text.Encoding.ASCII.GetBytes(userAndPassword);
+                byte[] byteArray = Encoding.ASCII.GetBytes(userAndPassword);
                 string basicAuth = Convert.ToBase64String(byteArray);
 
-                webRequest = (HttpWebRequest)WebRequest.Create(uriString + uriStr);
+                webRequest = (HttpWebRequest)WebRequest.Create(uriString + "/auth/basic");
                 webRequest.Headers.Add("Authorization", "Basic " + basicAuth);
             }
             else
             {
-                string subPath = "/auth/credentials";
                 form = "UserName=" + username + "&Password=" + password;
-                webRequest = (HttpWebRequest)WebRequest.Create(uriString + subPath);
+                webRequest = (HttpWebRequest)WebRequest.Create(uriString + "/auth/credentials");
             }
 
-            webRequest.ServerCertificateValidationCallback =  new System.Net.Security.RemoteCertificateValidationCallback(ValidateRemoteCertificate);
+            webRequest.ServerCertificateValidationCallback = ValidateRemoteCertificate;
             webRequest.Proxy = new WebProxy();
             webRequest.CookieContainer = new CookieContainer();
             webRequest.Method = method;
@@ -251,12 +245,9 @@ namespace NetAPIClientForServiceStack
 
             try
             {
-                Action cancellationAction = null;
                 var cancellationTaskCompletionSource = new TaskCompletionSource<bool>();
-                cancellationAction = () => cancellationTaskCompletionSource.TrySetResult(true);
 
-                using (var cancellationTokenRegistration =
-                    cancellationToken.Register(cancellationAction))
+                using (cancellationToken.Register(() => cancellationTaskCompletionSource.TrySetResult(true)))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     await WriteFormAsync(webRequest, form).ConfigureAwait(false);
@@ -271,11 +262,9 @@ namespace NetAPIClientForServiceStack
                         return NetAPIWebReturnCodes.AuthenticationFailed;
                     }
 
-                    using (var webResponse = await responseTask)
+                    using (var webResponse = (HttpWebResponse)await responseTask)
                     {
-                        HttpWebResponse responseHeader = (HttpWebResponse)webResponse;
-
-                        Cookies = responseHeader.Cookies;
+                        Cookies = webResponse.Cookies;
 
                         return NetAPIWebReturnCodes.Ok;        // Authenticated
                     }
@@ -284,7 +273,7 @@ namespace NetAPIClientForServiceStack
             catch (Exception ex)
             {
                 // Check for locked machine
-                if (ex.Message.Contains(HttpsNetAPIConstants.HTTPReturnCodes.deviceLockedStatusCode.ToString()))
+                if (ex.Message.Contains(deviceLockedStatusCode.ToString()))
                 {
                     return NetAPIWebReturnCodes.ControllerLocked;
                 }
