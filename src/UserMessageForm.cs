@@ -25,7 +25,7 @@ public class UserMessageForm : Form
     public Label LabelProgressBarLowerBound;
     public Label LabelProgressBarUpperBound;
     public Label LabelProgressBar;
-    private Label label1;
+    private Label labelTitle;
 
     public UserMessageForm()
     {
@@ -129,7 +129,7 @@ public class UserMessageForm : Form
         this.LabelProgressBarLowerBound = new System.Windows.Forms.Label();
         this.LabelProgressBarUpperBound = new System.Windows.Forms.Label();
         this.LabelProgressBar = new System.Windows.Forms.Label();
-        this.label1 = new System.Windows.Forms.Label();
+        this.labelTitle = new System.Windows.Forms.Label();
         this.SuspendLayout();
         // 
         // buttonRight
@@ -217,22 +217,22 @@ public class UserMessageForm : Form
         this.LabelProgressBar.TabIndex = 10;
         this.LabelProgressBar.Text = "Day(s)";
         // 
-        // label1
+        // labelTitle
         // 
-        this.label1.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
-        this.label1.Location = new System.Drawing.Point(9, 9);
-        this.label1.Name = "label1";
-        this.label1.Size = new System.Drawing.Size(282, 23);
-        this.label1.TabIndex = 11;
-        this.label1.Text = "Display wall application";
-        this.label1.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+        this.labelTitle.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
+        this.labelTitle.Location = new System.Drawing.Point(9, 9);
+        this.labelTitle.Name = "labelTitle";
+        this.labelTitle.Size = new System.Drawing.Size(282, 23);
+        this.labelTitle.TabIndex = 11;
+        this.labelTitle.Text = "Display wall application";
+        this.labelTitle.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
         // 
         // UserMessageForm
         // 
         this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
         this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
         this.ClientSize = new System.Drawing.Size(306, 260);
-        this.Controls.Add(this.label1);
+        this.Controls.Add(this.labelTitle);
         this.Controls.Add(this.LabelProgressBar);
         this.Controls.Add(this.LabelProgressBarUpperBound);
         this.Controls.Add(this.LabelProgressBarLowerBound);
